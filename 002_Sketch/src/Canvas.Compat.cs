@@ -1,6 +1,8 @@
 using System.Windows.Input;
 using System.Windows.Media;
 
+namespace BelleVia.Sketch;
+
 /// <summary>
 /// A python-compatible names for Canvas
 /// </summary>

@@ -2,6 +2,8 @@ using System.Windows;
 using System.Windows.Media;
 using BelleVia.Sketch;
 
+namespace BelleVia.Sketch;
+
 /// <summary>
 /// 3D meshes: the box and the plane, the orbit camera, and the engine that projects,
 /// culls, shades and depth-sorts the faces of a mesh into a single canvas element.

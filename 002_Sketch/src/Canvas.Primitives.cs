@@ -1,3 +1,5 @@
+namespace BelleVia.Sketch;
+
 // Surfaces of revolution: cylinder, cone and torus.
 public partial class Canvas
 {

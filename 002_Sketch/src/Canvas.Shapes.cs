@@ -1,6 +1,8 @@
 using System.Windows.Media;
 using BelleVia.Sketch;
 
+namespace BelleVia.Sketch;
+
 /*
  * Shape construction: BeginShape collects the vertices of the current shape,
  * EndShape turns them into a single element. An open path shape is a chain of

@@ -8,6 +8,8 @@ using BelleVia.Sketch;
 using Processing;
 using InputKey = System.Windows.Input.Key;
 
+namespace BelleVia.Sketch;
+
 /// <summary>
 /// Класс Canvas представляет собой графический холст для рисования.
 /// </summary>
@@ -295,14 +297,14 @@ public partial class Canvas
 
              _elapsedMilliseconds = (long)(DateTime.Now - startTime).TotalMilliseconds;
 
-             if (_loop || (!_loop && _frameCount == 0))
+             if (_loop || (!_loop && _frameCount == 1))
              {
                  try
                  {
-                     // Invoke blocks the timer thread until the Timer callback has finished.
+                     // Invoke blocks the timer thread until the Timer and Draw callbacks finish.
                      // Background priority lets input and rendering go first. After closing,
                      // _window is null and nothing is dispatched.
-                     _window?.Dispatcher.Invoke(new Action(() => Callback(Timer)), System.Windows.Threading.DispatcherPriority.Background);
+                     _window?.Dispatcher.Invoke(new Action(() => { Callback(Timer); Callback(Draw); }), System.Windows.Threading.DispatcherPriority.Background);
                  }
                  catch (Exception ex)
                  {
