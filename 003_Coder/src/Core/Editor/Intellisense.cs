@@ -647,7 +647,7 @@ namespace Coder.Core.Editor
                 {
                     if (i > 0) block.Inlines.Add(new LineBreak());
                     block.Inlines.Add(new Italic(new Run(string.Join(", ", e.Params[i].Names))));
-                    block.Inlines.Add(new Run(" – " + e.Params[i].Doc));
+                    block.Inlines.Add(new Run(" – " + e.Params[i].Description));
                 }
                 panel.Children.Add(block);
             }

@@ -1,9 +1,7 @@
-using Coder.Core.Messenging;
 using System.Reflection.Metadata;
 using System.Runtime;
 using System.Runtime.Versioning;
 using System.Security.AccessControl;
-using System.Text.RegularExpressions.Generated;
 
 namespace Coder.Core.Programming;
 

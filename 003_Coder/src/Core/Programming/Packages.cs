@@ -112,7 +112,7 @@ public static class Packages
         return null;
     }
 
-    private static void Print(string text) => Console.WriteLine(text);
+    private static void Print(string text) => System.Console.WriteLine(text);
 
     /// <summary>
     /// Executes a block of commands. A command that fails is undone and its error is printed and returned;
