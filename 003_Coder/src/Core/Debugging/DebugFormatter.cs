@@ -82,9 +82,9 @@ internal static class DebugFormatter
         // A frame without a site gets Start -1 and Length 0.
         return new DebugInfo
         {
-            Start = site.Start, Length = site.Length,
+            Start = site.Start, Length = site.Length, Line = site.Line,
             Variables = vars.ToArray(),
-            Frames = frames.Select(f => new DebugFrame { Name = f.Item1, Start = f.Item2?.Start ?? -1, Length = f.Item2?.Length ?? 0 }).ToArray(),
+            Frames = frames.Select(f => new DebugFrame { Name = f.Item1, Start = f.Item2?.Start ?? -1, Length = f.Item2?.Length ?? 0, Line = f.Item2?.Line ?? 0 }).ToArray(),
         };
     }
 

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Metadata;
+using System.Reflection.PortableExecutable;
+using System.Text;
 using System.Threading.Tasks;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
@@ -126,6 +129,73 @@ public static class Interpreter
             .Append(typeof(BelleVia.Web).Assembly.Location)
             .Append(typeof(CanvasStatic).Assembly.Location)
             .Select(p => (MetadataReference)MetadataReference.CreateFromFile(p)).ToList();
+
+    /// <summary>
+    /// Added after the user's code (on new lines, so the user's lines keep their numbers) when it is
+    /// exported. The module initializer runs before the script: Canvas's static constructor puts the
+    /// thread into the STA and the Application is made, so the windows the script shows join its
+    /// Windows. After the script, the message loop runs until the last of them closes
+    /// (OnLastWindowClose, the default); a script that left no window open just ends.
+    /// </summary>
+    internal const string ExportSuffix = "\ninternal static class CoderExport { [System.Runtime.CompilerServices.ModuleInitializer] " +
+        "internal static void Start() { System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(" +
+        "typeof(BelleVia.Sketch.Canvas).TypeHandle); new System.Windows.Application(); } }\n" +
+        "if (System.Windows.Application.Current.Windows.Count > 0) System.Windows.Application.Current.Run();\n";
+
+    /// <summary>
+    /// Writes the code as a Windows program: exe's name + .dll (the script with its synthesized entry
+    /// point), the Coder's own apphost as exe with the dll's name in place of the Coder's (the SDK
+    /// writes it zero-padded into a fixed slot), the Coder's runtimeconfig under the new name, and
+    /// beside them what the script needs from the Coder's folder (BelleVia, Sketch, their references
+    /// as the runtime chose them, e.g. System.IO.Ports for Windows) and the packages' assemblies.
+    /// No deps.json: the host then loads the assemblies of the app folder. Returns false when the
+    /// code did not compile (the errors are printed); a name that one of those files has, or a
+    /// file that cannot be written, throws an IOException.
+    /// </summary>
+    internal static async Task<bool> Export(string code, string exe, Func<string, bool> confirm)
+    {
+        var compilation = await Compile(code + ExportSuffix, confirm);
+        if (compilation is null) return false;
+        var name = Path.GetFileNameWithoutExtension(exe);
+        var folder = Path.GetDirectoryName(Path.GetFullPath(exe))!;
+        var app = (((string?)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")) ?? "").Split(Path.PathSeparator)
+            .Where(p => p.Length > 0 && Path.GetFullPath(p).StartsWith(Path.GetFullPath(AppContext.BaseDirectory), StringComparison.OrdinalIgnoreCase))
+            .ToDictionary(p => Path.GetFileNameWithoutExtension(p), StringComparer.OrdinalIgnoreCase);
+        var files = new List<string> { typeof(BelleVia.Web).Assembly.Location, typeof(CanvasStatic).Assembly.Location };
+        for (var i = 0; i < files.Count; i++)
+        {
+            using var pe = new PEReader(File.OpenRead(files[i]));
+            var metadata = pe.GetMetadataReader();
+            foreach (var reference in metadata.AssemblyReferences)
+                if (app.TryGetValue(metadata.GetString(metadata.GetAssemblyReference(reference).Name), out var path) && !files.Contains(path))
+                    files.Add(path);
+        }
+        files.AddRange(Packages.AssemblyFiles.Select(a => a.Path));
+        if (files.Any(f => string.Equals(Path.GetFileNameWithoutExtension(f), name, StringComparison.OrdinalIgnoreCase)))
+            throw new IOException(name + ".dll is needed beside the program: please choose another name.");
+
+        // The same tree and references as a plain script (not a submission), which gets a <Main>.
+        var image = new MemoryStream();
+        var emitted = CSharpCompilation.Create(name, compilation.SyntaxTrees, compilation.References,
+            compilation.Options.WithOutputKind(OutputKind.WindowsApplication)).Emit(image);
+        foreach (var error in emitted.Diagnostics.Where(d => d.Severity == DiagnosticSeverity.Error))
+            System.Console.WriteLine(error.GetMessage());
+        if (!emitted.Success) return false;
+
+        var coder = typeof(Interpreter).Assembly.Location;
+        var host = File.ReadAllBytes(Path.ChangeExtension(coder, ".exe"));
+        var slot = host.AsSpan().IndexOf(Encoding.UTF8.GetBytes(Path.GetFileName(coder) + "\0\0\0\0\0\0\0\0"));
+        var dll = Encoding.UTF8.GetBytes(name + ".dll");
+        if (slot < 0 || dll.Length >= 1024) throw new IOException("The Coder's apphost has no slot for " + name + ".dll.");
+        Array.Clear(host, slot, Path.GetFileName(coder).Length);
+        dll.CopyTo(host, slot);
+        File.WriteAllBytes(exe, host);
+        File.WriteAllBytes(Path.Combine(folder, name + ".dll"), image.ToArray());
+        File.Copy(Path.ChangeExtension(coder, ".runtimeconfig.json"), Path.Combine(folder, name + ".runtimeconfig.json"), true);
+        foreach (var file in files)
+            File.Copy(file, Path.Combine(folder, Path.GetFileName(file)), true);
+        return true;
+    }
 
     /// <summary>
     /// Loads the image and runs the script's factory; a runtime error is printed.
