@@ -12,17 +12,8 @@ using Xunit;
 [Collection("ScriptDebug")]
 public class CoderExportTests
 {
-    // The export's suffix names WPF's Application: its reference assemblies come from the NuGet
-    // cache, next to the WindowsBase that CoderScriptTests adds.
-    static CoderExportTests()
-    {
-        RuntimeHelpers.RunClassConstructor(typeof(CoderScriptTests).TypeHandle);
-        var cache = Environment.GetEnvironmentVariable("NUGET_PACKAGES") ??
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".nuget", "packages");
-        foreach (var name in new[] { "PresentationFramework.dll", "PresentationCore.dll" })
-            Interpreter.Runtime.Add(Microsoft.CodeAnalysis.MetadataReference.CreateFromFile(Directory
-                .GetFiles(Path.Combine(cache, "microsoft.windowsdesktop.app.ref"), name, SearchOption.AllDirectories).Max()));
-    }
+    // The export's suffix names WPF's Application: CoderScriptTests adds WPF's reference assemblies.
+    static CoderExportTests() => RuntimeHelpers.RunClassConstructor(typeof(CoderScriptTests).TypeHandle);
 
     [Fact]
     public async Task ExportWritesTheProgramWithAnEntryPointBesideWhatItNeeds()

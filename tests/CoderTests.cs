@@ -10,14 +10,16 @@ using Xunit;
 [Collection("ScriptDebug")]
 public class CoderScriptTests
 {
-    // Every script imports the KeyCodes alias of WPF's Key. This host has no WPF, so the compiler
-    // gets WPF's reference assembly from the NuGet cache (restored there when Sketch was built).
+    // Every script imports the KeyCodes alias of WPF's Key, and an exported one names WPF's
+    // Application. This host has no WPF, so the compiler gets WPF's reference assemblies from the
+    // NuGet cache (restored there when Sketch was built).
     static CoderScriptTests()
     {
         var cache = Environment.GetEnvironmentVariable("NUGET_PACKAGES") ??
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".nuget", "packages");
-        Interpreter.Runtime.Add(Microsoft.CodeAnalysis.MetadataReference.CreateFromFile(Directory
-            .GetFiles(Path.Combine(cache, "microsoft.windowsdesktop.app.ref"), "WindowsBase.dll", SearchOption.AllDirectories).Max()));
+        foreach (var name in new[] { "WindowsBase.dll", "PresentationFramework.dll", "PresentationCore.dll" })
+            Interpreter.Runtime.Add(Microsoft.CodeAnalysis.MetadataReference.CreateFromFile(Directory
+                .GetFiles(Path.Combine(cache, "microsoft.windowsdesktop.app.ref"), name, SearchOption.AllDirectories).Max()));
     }
 
     // Runs the script as Interpreter.Run does, with ScriptDebug driven by the given host (the

@@ -15,6 +15,7 @@ static class Services
     static readonly string[] AiKeys = File.ReadAllLines(Path.Combine(Data, "ai-keys.txt")); // Anthropic, OpenAI, compatible
     static readonly JsonArray Places = Load("places.json");
     static readonly JsonArray Articles = Load("news.json");
+    static readonly string[][] EuroRates = File.ReadAllLines(Path.Combine(Data, "rates.txt")).Select(line => line.Split(' ')).ToArray();
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     static JsonArray Load(string file) => JsonNode.Parse(File.ReadAllText(Path.Combine(Data, file))).AsArray();
@@ -138,7 +139,7 @@ static class Services
         var xml = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<gesmes:Envelope xmlns:gesmes=\"http://www.gesmes.org/xml/2002-08-01\" xmlns=\"http://www.ecb.int/vocabulary/2002-08-01/eurofxref\">\n" +
             "\t<gesmes:subject>Reference rates</gesmes:subject>\n\t<gesmes:Sender>\n\t\t<gesmes:name>European Central Bank</gesmes:name>\n\t</gesmes:Sender>\n" +
             $"\t<Cube>\n\t\t<Cube time='{day:yyyy-MM-dd}'>\n");
-        foreach (string[] rate in File.ReadAllLines(Path.Combine(Data, "rates.txt")).Select(line => line.Split(' ')))
+        foreach (string[] rate in EuroRates)
             xml.Append($"\t\t\t<Cube currency='{rate[0]}' rate='{rate[1]}'/>\n");
         xml.Append("\t\t</Cube>\n\t</Cube>\n</gesmes:Envelope>\n");
         return new Response(200, "text/xml", Encoding.UTF8.GetBytes(xml.ToString()));

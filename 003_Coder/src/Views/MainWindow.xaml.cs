@@ -163,11 +163,7 @@ namespace Coder.Views
 
         // ---- AI ----
 
-        private static AiProvider Provider()
-        {
-            var id = AiSettings.Load().Provider;
-            return AiService.Providers.FirstOrDefault(p => p.Id == id) ?? AiService.Providers[0];
-        }
+        private static AiProvider Provider() => AiService.Provider(AiSettings.Load().Provider);
 
         private async void OnAsk(object sender, RoutedEventArgs e)
         {

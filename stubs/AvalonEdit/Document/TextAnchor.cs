@@ -27,11 +27,8 @@ public sealed class TextAnchor
         _offset = offset;
     }
 
-    public TextDocument Document => _document;
     public int Offset => _offset;
-    public int Line => Location.Line;
-    public int Column => Location.Column;
-    public TextLocation Location => _document.GetLocation(Math.Min(_offset, _document.TextLength));
+    public int Line => _document.GetLocation(Math.Min(_offset, _document.TextLength)).Line;
     public bool IsDeleted { get; private set; }
     public AnchorMovementType MovementType { get; set; }
     public bool SurviveDeletion { get; set; }
@@ -56,6 +53,4 @@ public sealed class TextAnchor
         }
         else _offset += inserted - removed;
     }
-
-    public override string ToString() => $"[TextAnchor {_offset}{(IsDeleted ? " deleted" : "")}]";
 }

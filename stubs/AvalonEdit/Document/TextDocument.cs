@@ -20,10 +20,7 @@ public class TextSegment : ISegment
 }
 
 /// <summary>A 1-based line and column.</summary>
-public readonly record struct TextLocation(int Line, int Column)
-{
-    public override string ToString() => $"(Line {Line} Col {Column})";
-}
+public readonly record struct TextLocation(int Line, int Column);
 
 /// <summary>
 /// One line of the document as it was when the line was looked up: Length excludes the line break,
@@ -41,8 +38,6 @@ public sealed class DocumentLine : ISegment
     public int Length { get; }
     public int EndOffset => Offset + Length;
     public int DelimiterLength { get; }
-    public int TotalLength => Length + DelimiterLength;
-    public override string ToString() => $"[Line {LineNumber} {Offset}+{Length}]";
 }
 
 /// <summary>Describes one change: at Offset, RemovedText was replaced by InsertedText.</summary>
@@ -82,8 +77,6 @@ public sealed class TextDocument
 
     /// <summary>Raised after every change, with what was replaced.</summary>
     public event EventHandler<DocumentChangeEventArgs>? Changed;
-    /// <summary>Raised after every change, after <see cref="Changed"/>.</summary>
-    public event EventHandler? TextChanged;
 
     public DocumentLine GetLineByNumber(int number)
     {
@@ -159,7 +152,6 @@ public sealed class TextDocument
             if (w.TryGetTarget(out TextAnchor? a)) a.Update(offset, length, text.Length);
         DocumentChangeEventArgs args = new(offset, removed, text);
         Changed?.Invoke(this, args);
-        TextChanged?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>An anchor at offset that moves with later edits (see <see cref="Replace(int,int,string)"/>).</summary>

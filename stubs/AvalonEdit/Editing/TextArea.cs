@@ -26,9 +26,7 @@ public sealed class Caret
         set { _area.Box.CaretIndex = Math.Clamp(value, 0, _area.Document.TextLength); Check(); }
     }
 
-    public TextLocation Location => _area.Document.GetLocation(Math.Min(Offset, _area.Document.TextLength));
-    public int Line => Location.Line;
-    public int Column => Location.Column;
+    public int Line => _area.Document.GetLocation(Math.Min(Offset, _area.Document.TextLength)).Line;
 
     public event EventHandler? PositionChanged;
 
@@ -58,8 +56,6 @@ public abstract class AbstractMargin : FrameworkElement
             OnTextViewChanged(old, value);
         }
     }
-
-    public TextDocument? Document => _textView?.Document;
 
     protected virtual void OnTextViewChanged(TextView? oldTextView, TextView? newTextView) { }
 }

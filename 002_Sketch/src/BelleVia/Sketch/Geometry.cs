@@ -106,9 +106,7 @@ public sealed class Geometry
             case ElemKinds.Polygon:
             case ElemKinds.Polyline:
             {
-                var xy = elem.Points ?? Array.Empty<double>();
-                var points = new List<Point>();
-                for (int i = 0; i + 1 < xy.Length; i += 2) points.Add(new Point(xy[i], xy[i + 1]));
+                var points = new List<Point>(Elem.ToPoints(elem.Points ?? Array.Empty<double>()));
                 if (points.Count > 0) yield return (points, elem.Kind != ElemKinds.Polygon);
                 break;
             }

@@ -55,7 +55,7 @@ namespace Coder.Core.Ai
             "You are a tutor: never write the solution or code that solves it. Reply with only a few short hints as " +
             "// comment lines, in the language of the question, that help the learner find the next step alone.\n";
 
-        private static AiProvider Provider(string id) => Providers.FirstOrDefault(p => p.Id == id) ?? Providers[0];
+        internal static AiProvider Provider(string id) => Providers.FirstOrDefault(p => p.Id == id) ?? Providers[0];
 
         /// <summary>The saved settings and key for the settings window; defaults for missing entries.</summary>
         public static AiDialogValues DialogValues()

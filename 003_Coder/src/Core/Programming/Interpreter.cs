@@ -123,12 +123,18 @@ public static class Interpreter
     /// The runtime's assemblies (not the Coder's own files), BelleVia and Sketch; made once.
     /// </summary>
     internal static List<MetadataReference> Runtime => _runtime ??=
-        (((string?)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")) ?? "")
-            .Split(Path.PathSeparator)
-            .Where(p => p.Length > 0 && !Path.GetFullPath(p).StartsWith(Path.GetFullPath(AppContext.BaseDirectory), StringComparison.OrdinalIgnoreCase))
+        Trusted(inApp: false)
             .Append(typeof(BelleVia.Web).Assembly.Location)
             .Append(typeof(CanvasStatic).Assembly.Location)
             .Select(p => (MetadataReference)MetadataReference.CreateFromFile(p)).ToList();
+
+    /// <summary>The assemblies the runtime resolved for the Coder: those of its own folder, or the others.</summary>
+    private static IEnumerable<string> Trusted(bool inApp)
+    {
+        var folder = Path.GetFullPath(AppContext.BaseDirectory);
+        return (((string?)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")) ?? "").Split(Path.PathSeparator)
+            .Where(p => p.Length > 0 && Path.GetFullPath(p).StartsWith(folder, StringComparison.OrdinalIgnoreCase) == inApp);
+    }
 
     /// <summary>
     /// Added after the user's code (on new lines, so the user's lines keep their numbers) when it is
@@ -158,9 +164,7 @@ public static class Interpreter
         if (compilation is null) return false;
         var name = Path.GetFileNameWithoutExtension(exe);
         var folder = Path.GetDirectoryName(Path.GetFullPath(exe))!;
-        var app = (((string?)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")) ?? "").Split(Path.PathSeparator)
-            .Where(p => p.Length > 0 && Path.GetFullPath(p).StartsWith(Path.GetFullPath(AppContext.BaseDirectory), StringComparison.OrdinalIgnoreCase))
-            .ToDictionary(p => Path.GetFileNameWithoutExtension(p), StringComparer.OrdinalIgnoreCase);
+        var app = Trusted(inApp: true).ToDictionary(p => Path.GetFileNameWithoutExtension(p), StringComparer.OrdinalIgnoreCase);
         var files = new List<string> { typeof(BelleVia.Web).Assembly.Location, typeof(CanvasStatic).Assembly.Location };
         for (var i = 0; i < files.Count; i++)
         {
