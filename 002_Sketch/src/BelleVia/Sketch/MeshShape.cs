@@ -113,7 +113,8 @@ internal sealed class MeshShape : System.Windows.Shapes.Shape
 
     void DrawFill(DrawingContext dc, Polygon polygon, Dictionary<double, Brush> brushes)
     {
-        if (polygon.VertexFills != null)
+        // Without triangles (only per-vertex strokes) the face is filled below with its vertex fill.
+        if (polygon.VertexFills != null && polygon.Triangles.Length > 0)
         {
             var colors = polygon.VertexFills.Select(c => ColorOf(c, Fill)).ToArray();
             for (int t = 0; t + 2 < polygon.Triangles.Length; t += 3)
@@ -124,7 +125,7 @@ internal sealed class MeshShape : System.Windows.Shapes.Shape
             return;
         }
 
-        var brush = BrushOf(polygon.Color, Fill, brushes);
+        var brush = BrushOf(polygon.VertexFills is { Length: > 0 } fills ? fills[0] : polygon.Color, Fill, brushes);
         if (brush == null || brush is SolidColorBrush { Color.A: 0 } || polygon.Points.Length < 3) return;
 
         var geometry = new StreamGeometry { FillRule = FillRule.EvenOdd };
