@@ -101,5 +101,9 @@ public class CoderAiTests
         Assert.False(ok);
         Assert.StartsWith("Keine Verbindung zu OpenAI-kompatibel: ", message);
         Assert.EndsWith(" Läuft der Server unter der eingetragenen Adresse?", message);
+        (ok, message) = await AiService.TestConnection(new AiDialogValues { Provider = "compatible", BaseUrl = "localhost:11434/v1" });
+        Assert.False(ok);
+        Assert.Equal("Keine Verbindung zu OpenAI-kompatibel: „localhost:11434/v1/chat/completions“ ist keine http- oder https-Adresse. " +
+            "Läuft der Server unter der eingetragenen Adresse?", message);
     }
 }

@@ -126,6 +126,8 @@ namespace Coder.Core.Ai
             if (string.IsNullOrWhiteSpace(s.BaseUrl)) s.BaseUrl = p.DefaultBaseUrl;
             var stream = progress is not null;
             var (url, headers, body) = p.Build(s, key, system, user, maxTokens, s.Effort, stream);
+            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.Scheme is not ("http" or "https"))
+                return (null, false, $"Keine Verbindung zu {p.Vendor}: „{url}“ ist keine http- oder https-Adresse. {p.NetworkHint}", false);
             try
             {
                 using var request = new HttpRequestMessage(HttpMethod.Post, url)
@@ -140,8 +142,17 @@ namespace Coder.Core.Ai
                 }
                 if (!stream)
                 {
-                    var (text, truncated) = p.Parse(Parse(await response.Content.ReadAsStringAsync(cancel))!);
-                    return (text, truncated, null, false);
+                    // A reply that is no JSON, or JSON of another shape, comes back as an error text.
+                    try
+                    {
+                        if (Parse(await response.Content.ReadAsStringAsync(cancel)) is { } reply)
+                        {
+                            var (text, truncated) = p.Parse(reply);
+                            return (text, truncated, null, false);
+                        }
+                    }
+                    catch (Exception e) when (e is InvalidOperationException or NullReferenceException or ArgumentOutOfRangeException) { }
+                    return (null, false, $"Die Antwort von {p.Vendor} ist nicht lesbar. {p.NetworkHint}", false);
                 }
                 var acc = new StreamState();
                 using var reader = new StreamReader(await response.Content.ReadAsStreamAsync(cancel));
