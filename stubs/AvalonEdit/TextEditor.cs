@@ -15,11 +15,7 @@ using ICSharpCode.AvalonEdit.Editing;
 namespace ICSharpCode.AvalonEdit;
 
 /// <summary>A position in the text view, as a line/column location.</summary>
-public readonly record struct TextViewPosition(TextLocation Location)
-{
-    public int Line => Location.Line;
-    public int Column => Location.Column;
-}
+public readonly record struct TextViewPosition(TextLocation Location);
 
 /// <summary>The editor control: a <see cref="TextArea"/> editing a <see cref="TextDocument"/>.</summary>
 public class TextEditor : ContentControl
@@ -50,41 +46,12 @@ public class TextEditor : ContentControl
 
     public TextArea TextArea { get; }
 
-    public TextDocument Document
-    {
-        get => TextArea.Document;
-        set => TextArea.Document = value;
-    }
-
-    public string Text
-    {
-        get => Document.Text;
-        set => Document.Text = value;
-    }
-
-    public bool IsReadOnly
-    {
-        get => TextArea.Box.IsReadOnly;
-        set => TextArea.Box.IsReadOnly = value;
-    }
-
-    public int CaretOffset
-    {
-        get => TextArea.Caret.Offset;
-        set => TextArea.Caret.Offset = value;
-    }
-
-    public int SelectionStart
-    {
-        get => TextArea.Box.SelectionStart;
-        set => TextArea.Box.SelectionStart = value;
-    }
-
-    public int SelectionLength
-    {
-        get => TextArea.Box.SelectionLength;
-        set => TextArea.Box.SelectionLength = value;
-    }
+    public TextDocument Document => TextArea.Document;
+    public string Text => Document.Text;
+    public bool IsReadOnly => TextArea.Box.IsReadOnly;
+    public int CaretOffset => TextArea.Caret.Offset;
+    public int SelectionStart => TextArea.Box.SelectionStart;
+    public int SelectionLength => TextArea.Box.SelectionLength;
 
     public void Select(int start, int length) => TextArea.Box.Select(start, length);
 

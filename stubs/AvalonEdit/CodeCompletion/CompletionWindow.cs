@@ -44,7 +44,7 @@ public abstract class CompletionWindowBase : Popup
     protected CompletionWindowBase(TextArea textArea)
     {
         TextArea = textArea;
-        StartOffset = EndOffset = textArea.Caret.Offset;
+        StartOffset = textArea.Caret.Offset;
         PlacementTarget = textArea.TextView;
         Placement = PlacementMode.Bottom;
         StaysOpen = true;
@@ -52,7 +52,6 @@ public abstract class CompletionWindowBase : Popup
 
     public TextArea TextArea { get; }
     public int StartOffset { get; set; }
-    public int EndOffset { get; set; }
 
     public void Show()
     {
@@ -140,11 +139,7 @@ public sealed class CompletionList : DockPanel
     public IList<ICompletionData> CompletionData => _data;
     public ListBox ListBox { get; }
 
-    public ICompletionData? SelectedItem
-    {
-        get => ListBox.SelectedItem as ICompletionData;
-        set => ListBox.SelectedItem = value;
-    }
+    public ICompletionData? SelectedItem => ListBox.SelectedItem as ICompletionData;
 
     /// <summary>Shows only the entries containing text and selects the best: exact, then same start, then higher priority.</summary>
     public void SelectItem(string text)
@@ -206,7 +201,6 @@ public sealed class CompletionWindow : CompletionWindowBase
             Close();
             return;
         }
-        EndOffset = caret;
         CompletionList.SelectItem(TextArea.Document.GetText(StartOffset, caret - StartOffset));
     }
 

@@ -1,6 +1,6 @@
 namespace ICSharpCode.AvalonEdit.Document;
 
-// No WPF type is used in this namespace, so the document runs (and is tested) without WPF.
+// No WPF type is used in this namespace, so the document runs without WPF.
 
 /// <summary>A span of the text: Offset, Length and EndOffset = Offset + Length.</summary>
 public interface ISegment
@@ -60,14 +60,9 @@ public sealed class TextDocument
     DocumentLine[] _lines = [];
     readonly List<WeakReference<TextAnchor>> _anchors = [];
 
-    public TextDocument() : this("") { }
-    public TextDocument(string text) { _text = text ?? ""; BuildLines(); }
+    public TextDocument() => BuildLines();
 
-    public string Text
-    {
-        get => _text;
-        set => Replace(0, _text.Length, value ?? "");
-    }
+    public string Text => _text;
 
     public int TextLength => _text.Length;
     public int LineCount => _lines.Length;
@@ -129,8 +124,6 @@ public sealed class TextDocument
     }
 
     public void Insert(int offset, string text) => Replace(offset, 0, text);
-
-    public void Remove(int offset, int length) => Replace(offset, length, "");
 
     public void Replace(ISegment segment, string text) => Replace(segment.Offset, segment.Length, text);
 

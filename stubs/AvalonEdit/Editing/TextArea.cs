@@ -69,7 +69,7 @@ public abstract class AbstractMargin : FrameworkElement
 public sealed class TextArea : Border
 {
     readonly StackPanel _margins = new() { Orientation = Orientation.Horizontal };
-    TextDocument _document = new();
+    readonly TextDocument _document = new();
     bool _syncing, _entering;
     int _changes, _changesAtEntering;
 
@@ -111,22 +111,7 @@ public sealed class TextArea : Border
     /// <summary>Raised after typed text went in (document and caret already updated).</summary>
     public event TextCompositionEventHandler? TextEntered;
 
-    public TextDocument Document
-    {
-        get => _document;
-        set
-        {
-            ArgumentNullException.ThrowIfNull(value);
-            _document.Changed -= OnDocumentChanged;
-            _document = value;
-            _document.Changed += OnDocumentChanged;
-            _syncing = true;
-            try { Box.Text = value.Text; }
-            finally { _syncing = false; }
-            TextView.Document = value;
-            Caret.Check();
-        }
-    }
+    public TextDocument Document => _document;
 
     void OnMarginsChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
