@@ -130,7 +130,7 @@ namespace Coder.Core.Ai
                 return (null, false, $"Keine Verbindung zu {p.Vendor}: „{url}“ ist keine http- oder https-Adresse. {p.NetworkHint}", false);
             try
             {
-                using var request = new HttpRequestMessage(HttpMethod.Post, url)
+                using var request = new HttpRequestMessage(HttpMethod.Post, uri)
                     { Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json") };
                 foreach (var (name, value) in headers) request.Headers.TryAddWithoutValidation(name, value);
                 using var response = await Http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancel);
