@@ -21,11 +21,17 @@ public class BelleViaTests
     {
         string folder = Environment.GetEnvironmentVariable("STUBS_SERIAL"), before = Directory.GetCurrentDirectory();
         var received = new System.Text.StringBuilder();
+        var stale = new System.Text.StringBuilder();
         using var device = new SerialPort(Path.Combine(folder, "Dev3"), 9600) { ReadTimeout = 5000 };
         device.Open();
         // Serial opens "Com3" relative to the current folder.
         Directory.SetCurrentDirectory(folder);
-        try { Serial.Connect(3, data => { lock (received) received.Append(data); }); }
+        // A second Connect takes over: the first port is closed and its callback hears nothing.
+        try
+        {
+            Serial.Connect(3, data => { lock (stale) stale.Append(data); });
+            Serial.Connect(3, data => { lock (received) received.Append(data); });
+        }
         finally { Directory.SetCurrentDirectory(before); }
         try
         {
@@ -33,6 +39,7 @@ public class BelleViaTests
             Assert.Equal("ping", device.ReadLine());
             device.Write("pong\n");
             Assert.True(SpinWait.SpinUntil(() => { lock (received) return received.ToString() == "pong\n"; }, 5000));
+            lock (stale) Assert.Equal("", stale.ToString());
         }
         finally { Serial.Disconnect(); }
     }
@@ -57,6 +64,9 @@ public class BelleViaTests
         string text = Path.GetTempFileName();
         File.WriteAllText(text, "not an image");
         Assert.Contains("\"InvalidImage\"", Faces.Predict(text));
+        // The service's error answer is no face either.
+        Assert.Equal(-1, Faces.PredictAge(text));
+        Assert.Equal(Gender.unknown, Faces.PredictGender(text));
     }
 
     [Fact]

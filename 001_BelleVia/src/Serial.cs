@@ -1,6 +1,6 @@
 /// <summary>
-/// Holds one port shared by every caller, so a second Connect replaces the reference that Write and
-/// Disconnect use.
+/// Holds one port shared by every caller, so a second Connect closes the earlier port and replaces
+/// the reference that Write and Disconnect use.
 /// </summary>
 public static class Serial
 {
@@ -8,6 +8,7 @@ public static class Serial
 
     public static void Connect(int port, System.Action<string> dataReceived)
     {
+        Disconnect();
         _port = new System.IO.Ports.SerialPort($"Com{port}", 9600);
         _port.Open();
 

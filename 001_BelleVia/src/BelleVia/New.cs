@@ -34,6 +34,9 @@ namespace BelleVia
                     // Make the REST API call.
                     var response = httpClient.PostAsync(uri, content);
                     response.Wait();
+                    // An error status (wrong key, no image) comes with a JSON object instead of the
+                    // array, and counts as no face found.
+                    if (!response.Result.IsSuccessStatusCode) return -1;
 
                     // Get the JSON response.
                     var contentString = response.Result.Content.ReadAsStringAsync();
@@ -82,6 +85,7 @@ namespace BelleVia
                     // Make the REST API call.
                     var response = httpClient.PostAsync(uri, content);
                     response.Wait();
+                    if (!response.Result.IsSuccessStatusCode) return Gender.unknown;
 
                     // Get the JSON response.
                     var contentString = response.Result.Content.ReadAsStringAsync();
@@ -202,7 +206,7 @@ namespace BelleVia
         public override string ToString()
         {
             return
-                PublishedAt.Value.ToShortDateString() + " - " + Author + ": " + Title + "\n\n" +
+                PublishedAt?.ToShortDateString() + " - " + Author + ": " + Title + "\n\n" +
                 Description + "\n\n" + Url + "\n\n";
         }
     }
@@ -454,7 +458,7 @@ namespace BelleVia
                 return 1.0;
             }
 
-            System.Xml.XmlTextReader reader =
+            using System.Xml.XmlTextReader reader =
                 new System.Xml.XmlTextReader("http://www.ecb.europa.eu/stats/eurofxref/eurofxref-daily.xml");
             // Turning off the resolver stops the reader from fetching external entities or DTDs
             // named in the document.
@@ -507,10 +511,9 @@ namespace BelleVia
         public static double[] GetWheatherByCity(string city)
         {
             string key = Web.Codes[0];
-            // The city name goes into the URL without escaping, so spaces or ampersands in it
-            // change the query.
+            // The city name is escaped, so spaces, ampersands or hashes in it stay part of the name.
             string json = Web.ReadWebpage("https://api.openweathermap.org/data/2.5/weather?q=" +
-                city + "&appid=" + key,
+                System.Uri.EscapeDataString(city) + "&appid=" + key,
                 out bool error);
 
             if (error)
