@@ -50,6 +50,11 @@ public partial class Canvas
     /// NoLoop is in effect and the Timer callback is skipped.
     /// </summary>
     double _frameCount = 0;
+    /// <summary>
+    /// Set by the first tick whose Timer and Draw callbacks were not blocked; under NoLoop no later
+    /// tick runs them.
+    /// </summary>
+    bool _ranOnce;
 
     /// <summary>
     /// These defaults match what ClearAndResetStyle restores: white fill, black stroke, weight 1,
@@ -297,14 +302,14 @@ public partial class Canvas
 
              _elapsedMilliseconds = (long)(DateTime.Now - startTime).TotalMilliseconds;
 
-             if (_loop || (!_loop && _frameCount == 1))
+             if (_loop || (!_loop && !_ranOnce))
              {
                  try
                  {
                      // Invoke blocks the timer thread until the Timer and Draw callbacks finish.
                      // Background priority lets input and rendering go first. After closing,
                      // _window is null and nothing is dispatched.
-                     _window?.Dispatcher.Invoke(new Action(() => { Callback(Timer); Callback(Draw); }), System.Windows.Threading.DispatcherPriority.Background);
+                     _window?.Dispatcher.Invoke(new Action(() => { _ranOnce |= !Sketch.ScriptDebug.CallbacksBlocked; Callback(Timer); Callback(Draw); }), System.Windows.Threading.DispatcherPriority.Background);
                  }
                  catch (Exception ex)
                  {
@@ -313,8 +318,8 @@ public partial class Canvas
                      // may transform the message.
                      string message = $"{ex.Message} (in method '{ex.TargetSite}')";
 
-                     // Exceptions other than ScriptStoppedException escape Callback and
-                     // Dispatcher.Invoke and arrive here.
+                     // Callback handles the callbacks' own exceptions; only what
+                     // Dispatcher.Invoke or an ExceptionHandler throws arrives here.
                      if (ExceptionHandler != null)
                          message = ExceptionHandler(ex);
 
@@ -1497,6 +1502,14 @@ public partial class Canvas
             // The script was stopped while the callback was running: discard the
             // partial frame quietly instead of reporting an exception.
         }
+        catch (Exception ex)
+        {
+            // A mouse or key event has no caller to take the exception, which would end the
+            // program that shows the window. As on a timer tick, it is written into the
+            // window's console and the timer stops.
+            PrintLn(ExceptionHandler != null ? ExceptionHandler(ex) : $"{ex.Message} (in method '{ex.TargetSite}')");
+            _timer.Stop(false);
+        }
     }
 
     /// <summary>
@@ -1524,10 +1537,9 @@ public partial class Canvas
                 catch
                 {
                     // Literal text with a mismatched placeholder ("{name}", a
-                    // stray brace) is output with its braces escaped instead
-                    // of dropping the message.
-                    str = text.ToString();
-                    str = str.Replace("{", "{{").Replace("}", "}}");
+                    // stray brace) is output as it is instead of dropping the
+                    // message.
+                    str = text.ToString() + "\n";
                 }
 
                 // The appended newline counts: two lines of text give 3.

@@ -255,11 +255,11 @@ public class CanvasElement
     /// </summary>
     public void Rotate(double angle)
     {
-        // RotateTransform takes degrees, and the angle is multiplied by 100 first, so Rotate(0.9)
-        // turns by 90 degrees. The pivot is the centre at the time of the call, (20, 10) for a
+        // RotateTransform takes degrees and the angle is in radians, so Rotate(Math.PI / 2) turns by
+        // 90 degrees. The pivot is the centre at the time of the call, (20, 10) for a
         // 40×20 element. A later Resize does not move pivots already folded into the matrix. The
         // new rotation is multiplied on the right, so it applies after earlier ones.
-        _ownTransform *= new RotateTransform(angle * 100, _element.Width / 2, _element.Height / 2).Value;
+        _ownTransform *= new RotateTransform(angle * 180 / Math.PI, _element.Width / 2, _element.Height / 2).Value;
         // Assigns the whole accumulated matrix each time, so the element always gets the full
         // composition and not only the latest step.
         _element.OwnTransform = _ownTransform;
