@@ -55,6 +55,10 @@ public class CoderScriptTests
         var (output, _) = await Run("var x = 2;\nConsole.WriteLine($\"{Math.Max(x, 5)} {nameof(Circle)}\");\nvar a = new int[1];\na[x] = 1;");
         Assert.Equal("5 Circle\nIndexOutOfRangeException: Index was outside the bounds of the array.\n", output.Replace("\r", ""));
         Assert.False(Interpreter.IsRunning);
+        // Loops on a constant true end only by return or break, for the compiler too.
+        (output, _) = await Run("int Read()\n{\n    while (true)\n        if (int.TryParse(\"7\", out var n)) return n;\n}\n" +
+            "int Count() { for (;;) return 3; }\nint Once() { do return 1; while (true); }\nConsole.WriteLine(Read() + Count() + Once());");
+        Assert.Equal("11\n", output.Replace("\r", ""));
     }
 
     [Fact]
@@ -203,6 +207,20 @@ public class CoderPackageTests
             Assert.DoesNotContain(("Ardalis.SmartEnum", "2.1.0"), removed.Packages);
             Assert.DoesNotContain(Packages.References, r => r.Display.EndsWith("Ardalis.SmartEnum.dll"));
             Assert.Contains("  Ardalis.SmartEnum removed", output.ToString());
+
+            // A package with nothing under lib/ that is not cached yet is added; a cached one whose
+            // .nuspec is cut short is an error of its command.
+            var analyzers = Path.Combine(Packages.CacheFolder, "xunit.analyzers");
+            if (Directory.Exists(analyzers)) Directory.Delete(analyzers, true);
+            Directory.CreateDirectory(Path.Combine(analyzers, "0.7.0"));
+            using (var zip = System.IO.Compression.ZipFile.Open(Path.Combine(analyzers, "0.7.0", "xunit.analyzers.0.7.0.nupkg"),
+                System.IO.Compression.ZipArchiveMode.Create))
+            using (var nuspec = new StreamWriter(zip.CreateEntry("xunit.analyzers.nuspec").Open())) nuspec.Write("<package><metadata>");
+            var other = await Packages.Execute(new[]
+                { "dotnet add package xunit.analyzers --version 1.0.0", "dotnet add package xunit.analyzers --version 0.7.0" });
+            Assert.Contains(("xunit.analyzers", "1.0.0"), other.Packages);
+            Assert.StartsWith("error: Unexpected end of file", Assert.Single(other.Errors));
+            await Packages.Execute(new[] { "dotnet remove package xunit.analyzers" });
         }
         finally { Console.SetOut(old); }
     }

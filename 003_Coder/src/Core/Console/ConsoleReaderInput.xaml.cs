@@ -15,9 +15,9 @@ namespace Coder.Core.Console
         {
             InitializeComponent();
             _maxLen = maxLen;
-            // WindowStyle is None, so there is no title bar; dragging anywhere on the window moves
-            // it.
-            this.MouseDown += (s, e) => DragMove();
+            // WindowStyle is None, so there is no title bar; dragging anywhere on the window with the
+            // left button moves it.
+            this.MouseDown += (s, e) => { if (e.LeftButton == MouseButtonState.Pressed) DragMove(); };
             Input.Focus();
         }
 

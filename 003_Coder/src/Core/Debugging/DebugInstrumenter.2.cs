@@ -112,6 +112,10 @@ internal sealed class DebugInstrumenter : CSharpSyntaxRewriter
             // Errors inside an inserted site or wrapped method disable that
             // site or method; anything else falls back to the minimal round.
             var handled = true;
+            // What earlier rounds disabled; a second error in a site or method disabled in this
+            // round is still progress.
+            var oldVars = new HashSet<int>(noVars);
+            var oldWrap = new HashSet<int>(noWrap);
             foreach (var diagnostic in errors)
             {
                 // Errors in other trees or outside the source cannot be tied to an inserted node.
@@ -136,15 +140,15 @@ internal sealed class DebugInstrumenter : CSharpSyntaxRewriter
                 {
                     var site = int.Parse(synthesized.GetAnnotations(SiteAnnotation).First().Data!);
                     // Annotation data is the round-local index (number minus _firstSite), which is
-                    // what noVars and noWrap hold. Re-adding an index that is already disabled
-                    // means the error persists, so there is no progress.
-                    if (!noVars.Add(site))
+                    // what noVars and noWrap hold. Re-adding an index that an earlier round
+                    // disabled means the error persists, so there is no progress.
+                    if (!noVars.Add(site) && oldVars.Contains(site))
                         handled = false; // no progress - fall through to the minimal round
                 }
                 else
                 {
                     var method = int.Parse(synthesized.GetAnnotations(MethodAnnotation).First().Data!);
-                    if (!noWrap.Add(method))
+                    if (!noWrap.Add(method) && oldWrap.Contains(method))
                         handled = false;
                 }
             }
@@ -255,6 +259,11 @@ internal sealed class DebugInstrumenter : CSharpSyntaxRewriter
     public override SyntaxNode? VisitWhileStatement(WhileStatementSyntax node)
     {
         var visited = (WhileStatementSyntax)base.VisitWhileStatement(node)!;
+        // A constant true condition stays as it is, so the compiler still knows that the loop ends
+        // only by break or return; its check goes first into the body instead.
+        if (_model.GetConstantValue(node.Condition).Value is true)
+            return visited.WithStatement(SyntaxFactory.Block(SiteStatement(node.Condition, HeaderSpan(node), node.Condition),
+                Embed(node.Statement, visited.Statement)));
         return visited
             .WithCondition(Condition(HeaderSpan(node), node.Condition, node.Condition, visited.Condition))
             .WithStatement(Embed(node.Statement, visited.Statement));
@@ -263,6 +272,10 @@ internal sealed class DebugInstrumenter : CSharpSyntaxRewriter
     public override SyntaxNode? VisitDoStatement(DoStatementSyntax node)
     {
         var visited = (DoStatementSyntax)base.VisitDoStatement(node)!;
+        // As in a while loop, but the check goes last into the body, where the condition runs.
+        if (_model.GetConstantValue(node.Condition).Value is true)
+            return visited.WithStatement(SyntaxFactory.Block(Embed(node.Statement, visited.Statement),
+                SiteStatement(node.Condition, HeaderSpan(node), node.Condition)));
         return visited
             .WithCondition(Condition(HeaderSpan(node), node.Condition, node.Condition, visited.Condition))
             .WithStatement(Embed(node.Statement, visited.Statement));
@@ -273,6 +286,10 @@ internal sealed class DebugInstrumenter : CSharpSyntaxRewriter
         var visited = (ForStatementSyntax)base.VisitForStatement(node)!;
         // Without a condition, the body supplies both the position and the flow analysis.
         SyntaxNode flow = node.Condition is null ? node.Statement : node.Condition;
+        // As in a while loop, a missing or constant true condition stays as it is.
+        if (node.Condition is null || _model.GetConstantValue(node.Condition).Value is true)
+            return visited.WithStatement(SyntaxFactory.Block(SiteStatement(flow, HeaderSpan(node), flow),
+                Embed(node.Statement, visited.Statement)));
         return visited
             .WithCondition(Condition(HeaderSpan(node), flow, node.Condition, visited.Condition))
             .WithStatement(Embed(node.Statement, visited.Statement));
@@ -329,8 +346,8 @@ internal sealed class DebugInstrumenter : CSharpSyntaxRewriter
         var check = SyntaxFactory
             .ParseExpression($"(!{D}.Hit({number}) || {D}.Break({number}, {vars}))", 0, _options, true)
             .WithAdditionalAnnotations(new SyntaxAnnotation(SiteAnnotation, (number - _firstSite).ToString()));
-        // For a for loop with no condition, the check alone decides. When the site is hit, the
-        // loop continues only if Break returns true.
+        // Without a condition, the check alone decides. When the site is hit, the loop continues
+        // only if Break returns true.
         if (visited is null)
             return check;
         // The original condition is parenthesized to keep its meaning. Without it, "a || b" would

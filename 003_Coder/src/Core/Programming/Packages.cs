@@ -140,6 +140,10 @@ public static class Packages
             {
                 error = "error: nuget.org is not reachable (" + e.Message + ")";
             }
+            catch (Exception e)
+            {
+                error = "error: " + e.Message;
+            }
             if (error != null)
             {
                 Restore(before);
@@ -422,6 +426,8 @@ public static class Packages
             // Writing to a temporary file and then moving it means a partly written file is never
             // picked up as a cached package.
             var temp = file + ".tmp";
+            // Read() creates the folder only for a package with assemblies under lib/.
+            Directory.CreateDirectory(folder);
             File.WriteAllBytes(temp, bytes);
             File.Move(temp, file, true);
         }
