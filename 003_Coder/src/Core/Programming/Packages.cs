@@ -132,17 +132,13 @@ public static class Packages
             {
                 await ExecuteOne(command);
             }
-            catch (PackageException e)
+            catch (Exception e) when (!IsNetworkError(e))
             {
                 error = "error: " + e.Message;
-            }
-            catch (Exception e) when (IsNetworkError(e))
-            {
-                error = "error: nuget.org is not reachable (" + e.Message + ")";
             }
             catch (Exception e)
             {
-                error = "error: " + e.Message;
+                error = "error: nuget.org is not reachable (" + e.Message + ")";
             }
             if (error != null)
             {
