@@ -224,7 +224,7 @@ public partial class Canvas
         {
             // Hidden edges are recorded as a transparent stroke.
             _building.AddMesh(_matrix, vertices, meshFaces, _fill, edges ? _stroke : Brushes.Transparent, _strokeWeight);
-            return new CanvasElement(NewShape(9, 0, 0, System.Windows.Media.Matrix.Identity));
+            return new CanvasElement(NewShape(ElemKinds.Model, 0, 0, System.Windows.Media.Matrix.Identity));
         }
 
         var elem = RenderMesh(vertices, meshFaces, convex, flat);
@@ -373,7 +373,7 @@ public partial class Canvas
         items.Sort((a, b) => b.Depth.CompareTo(a.Depth));
 
         bool noFill = faces.All(f => f.VertexFills == null && IsTransparent(f.Fill ?? _fill));
-        var elem = NewShape(9, 0, 0, System.Windows.Media.Matrix.Identity);
+        var elem = NewShape(ElemKinds.Model, 0, 0, System.Windows.Media.Matrix.Identity);
         // The leading flag is set for convex, fully cullable meshes, for meshes with no fill at
         // all, and for flat shapes.
         elem.Points = MeshPoints(convex && allCullable || noFill || flat, items.Select(d => d.Face),

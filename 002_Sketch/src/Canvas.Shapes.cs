@@ -363,12 +363,12 @@ public partial class Canvas
                 Weight = double.IsNaN(f.Weight) ? _strokeWeight : f.Weight
             }), null, null, double.NaN);
             // The returned element has no points; the shape is stored in the geometry.
-            return new CanvasElement(NewShape(9, 0, 0, System.Windows.Media.Matrix.Identity));
+            return new CanvasElement(NewShape(ElemKinds.Model, 0, 0, System.Windows.Media.Matrix.Identity));
         }
 
         if (is3D) return new CanvasElement(RenderMesh(mverts, faces, convex: false, flat: kind == ShapeKinds.Path));
 
-        var elem = NewShape(9, 0, 0, _matrix.To2D());
+        var elem = NewShape(ElemKinds.Model, 0, 0, _matrix.To2D());
         // In 2D the vertices go in unprojected and the element carries the 2D matrix. Per-vertex
         // colours are not used.
         elem.Points = MeshPoints(true, faces.Select(f => new DrawnFace(f, MeshArgb(f.Fill))), (i, list) => { list.Add(mverts[i].X); list.Add(mverts[i].Y); });
@@ -652,7 +652,7 @@ public partial class Canvas
         {
             // Inside a build, the model is nested using the current matrix.
             _building.AddMesh(_matrix, geometry.Vertices, geometry.Faces, null, null, double.NaN);
-            return new CanvasElement(NewShape(9, 0, 0, System.Windows.Media.Matrix.Identity));
+            return new CanvasElement(NewShape(ElemKinds.Model, 0, 0, System.Windows.Media.Matrix.Identity));
         }
 
         return new CanvasElement(RenderMesh(geometry.Vertices.ToArray(), geometry.Faces, convex: false, flat: false));

@@ -689,7 +689,7 @@ public partial class Canvas
 
     // A shape follows the current transform (_matrix). Inside BuildGeometry the
     // shape is added to the geometry being built.
-    Elem NewShape(int kind, double left, double top)
+    Elem NewShape(ElemKinds kind, double left, double top)
     {
         // The element is placed by the 2D part of the current matrix. The full 3D matrix serves
         // the builder and the shading below.
@@ -721,7 +721,7 @@ public partial class Canvas
     }
 
     // NewShape variant with an explicit transform.
-    Elem NewShape(int kind, double left, double top, Matrix transform)
+    Elem NewShape(ElemKinds kind, double left, double top, Matrix transform)
     {
         Elem elem = new Elem(kind, _building != null)
         {
@@ -757,7 +757,7 @@ public partial class Canvas
         // Example in Center mode: Ellipse(50, 50, 20) gives left 40, top 40, 20 × 20.
         w = Math.Max(w, 0);
         h = Math.Max(h, 0);
-        Elem elem = NewShape(1, x, y);
+        Elem elem = NewShape(ElemKinds.Ellipse, x, y);
         elem.Width = w;
         elem.Height = h;
         return new CanvasElement(elem);
@@ -786,7 +786,7 @@ public partial class Canvas
         if (_rectMode == RectModes.Center) { x -= w / 2; y -= h / 2; }
         w = Math.Max(w, 0);
         h = Math.Max(h, 0);
-        Elem elem = NewShape(2, x, y);
+        Elem elem = NewShape(ElemKinds.Rect, x, y);
         elem.Width = w;
         elem.Height = h;
         return new CanvasElement(elem);
@@ -807,7 +807,7 @@ public partial class Canvas
     {
         // The element sits at 0, 0 with endpoints in shape coordinates; only the transform places
         // it.
-        Elem elem = NewShape(3, 0, 0);
+        Elem elem = NewShape(ElemKinds.Line, 0, 0);
         elem.Cap = _strokeCap;
         elem.Points = new[] { x1, y1, x2, y2 };
         return new CanvasElement(elem);
@@ -819,7 +819,7 @@ public partial class Canvas
     public CanvasElement Triangle(double x1 = 0, double y1 = 0, double x2 = 0, double y2 = 10, double x3 = 10, double y3 = 10)
     {
 
-        Elem elem = NewShape(4, 0, 0);
+        Elem elem = NewShape(ElemKinds.Polygon, 0, 0);
         elem.Points = new[] { x1, y1, x2, y2, x3, y3 };
         return new CanvasElement(elem);
     }
@@ -829,7 +829,7 @@ public partial class Canvas
     /// </summary>
     public CanvasElement Quad(double x1 = 0, double y1 = 0, double x2 = 10, double y2 = 0, double x3 = 10, double y3 = 10, double x4 = 0, double y4 = 10)
     {
-        Elem elem = NewShape(4, 0, 0);
+        Elem elem = NewShape(ElemKinds.Polygon, 0, 0);
         elem.Points = new[] { x1, y1, x2, y2, x3, y3, x4, y4 };
         return new CanvasElement(elem);
     }
@@ -866,7 +866,7 @@ public partial class Canvas
             d.Append($" C {Num(c1x)} {Num(c1y)} {Num(c2x)} {Num(c2y)} {Num(px[i + 1])} {Num(py[i + 1])}");
         }
 
-        Elem elem = NewShape(6, 0, 0);
+        Elem elem = NewShape(ElemKinds.Path, 0, 0);
         elem.Path = d.ToString();
         return new CanvasElement(elem);
     }
@@ -889,7 +889,7 @@ public partial class Canvas
             points[i * 2 + 1] = y[i];
         }
 
-        Elem elem = NewShape(5, 0, 0);
+        Elem elem = NewShape(ElemKinds.Polyline, 0, 0);
         elem.Cap = _strokeCap;
         elem.Points = points;
         return new CanvasElement(elem);
@@ -904,7 +904,7 @@ public partial class Canvas
         // fill, is not shaded and is not passed to a geometry being built.
         BitmapImage bitmap = Sketch.ImageLoader.Load(path);
 
-        Elem elem = new Elem(8, _building != null)
+        Elem elem = new Elem(ElemKinds.Image, _building != null)
         {
             Transform = _matrix.To2D(),
             Source = bitmap,
@@ -931,7 +931,7 @@ public partial class Canvas
     /// </summary>
     public CanvasElement Arc(double x1, double y1, double x2, double y2, double w, double h, double angleRotation = 0, bool clockwise = true)
     {
-        Elem elem = NewShape(6, 0, 0);
+        Elem elem = NewShape(ElemKinds.Path, 0, 0);
         // The large-arc flag is always 1, so of the two arcs joining the endpoints the longer one
         // is drawn. clockwise sets the sweep flag.
         elem.Path = $"M {Num(x1)} {Num(y1)} A {Num(w)} {Num(h)} {Num(angleRotation)} 1 {(clockwise ? 1 : 0)} {Num(x2)} {Num(y2)}";
@@ -943,7 +943,7 @@ public partial class Canvas
     /// </summary>
     public CanvasElement Bezier(double xStart, double yStart, double x1, double y1, double x2, double y2, double x3, double y3, bool isClosed = false)
     {
-        Elem elem = NewShape(6, 0, 0);
+        Elem elem = NewShape(ElemKinds.Path, 0, 0);
         // Z adds a straight edge back to the start point.
         elem.Path = $"M {Num(xStart)} {Num(yStart)} C {Num(x1)} {Num(y1)} {Num(x2)} {Num(y2)} {Num(x3)} {Num(y3)}{(isClosed ? " Z" : "")}";
         return new CanvasElement(elem);
@@ -995,7 +995,7 @@ public partial class Canvas
     /// <param name="h">Высота блока текста, nan — та же, что холста.</param>
     public CanvasElement Text(object text, double x = 0, double y = 0, double w = double.NaN, double h = double.NaN)
     {
-        Elem elem = new Elem(7, _building != null)
+        Elem elem = new Elem(ElemKinds.Text, _building != null)
         {
             Transform = _matrix.To2D(),
             Text = text.ToString(),

@@ -42,6 +42,6 @@ public enum ShapeModes { Open = 0, Close }
 public enum SplineEnds { Include, Exclude }
 
 /// <summary>
-/// The kind of an element on the playground; the numbers are those Canvas passes to Elem.
+/// The kind of an element on the playground.
 /// </summary>
 public enum ElemKinds { Ellipse = 1, Rect, Line, Polygon, Polyline, Path, Text, Image, Model = 9 }
