@@ -259,19 +259,17 @@ public partial class Canvas
             // Keys that produce text are reported through TextInput, which honours the
             // keyboard layout and composed characters. Here KeyPressed fires only for
             // keys without text and for Ctrl combinations (without Alt).
-            bool ctrlAlt = Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && !Keyboard.Modifiers.HasFlag(ModifierKeys.Alt);
+            bool ctrlWithoutAlt = Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && !Keyboard.Modifiers.HasFlag(ModifierKeys.Alt);
 
             // Examples: a plain letter is left to TextInput, F5 fires KeyPressed here, Ctrl+S
             // fires here, and Shift alone never fires.
-            bool suppress = IsModifierKey(key) || (!ctrlAlt && !IsNonTextKey(key));
-            if (suppress) {
+            if (IsModifierKey(key) || (!ctrlWithoutAlt && !IsNonTextKey(key))) {
                 return;
             }
 
             // Marking these handled keeps WPF from using Tab, arrows and page keys for focus
             // navigation or scrolling. It also stops Ctrl shortcuts from reaching other handlers.
-            bool forwardNavigation = ctrlAlt || IsNavigationKey(key);
-            if (forwardNavigation) {
+            if (ctrlWithoutAlt || IsNavigationKey(key)) {
                 e.Handled = true;
             }
 
@@ -1543,13 +1541,13 @@ public partial class Canvas
                 }
 
                 // The appended newline counts: two lines of text give 3.
-                int numStr = str.Count(c => c == '\n') + 1;
+                int lineCount = str.Count(c => c == '\n') + 1;
 
                 _window.OutputConsole.Text += str;
 
                 // The console grows only from a collapsed state (under 12 px), to 12 px per line.
                 // Once open, its height is left alone.
-                if (_window.GridOutputConsole.Height.Value < 12) _window.GridOutputConsole.Height = new GridLength(numStr * 12);
+                if (_window.GridOutputConsole.Height.Value < 12) _window.GridOutputConsole.Height = new GridLength(lineCount * 12);
 
                 _window.OutputConsole.ScrollToEnd();
             }

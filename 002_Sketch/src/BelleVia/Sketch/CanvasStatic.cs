@@ -52,7 +52,6 @@ public static class CanvasStatic
         // the user's delegates.
         KeyPressed = null;
         MousePressed = null;
-        KeyPressed = null;
         Timer = null;
         Draw = null;
         // This line must stay last. Each setter above calls CreateCanvasIfMissing, and if _canvas
