@@ -67,7 +67,7 @@ internal static class DebugFormatter
 
     /// <summary>From the site's slot values and the call stack.</summary>
     public static DebugInfo PauseInfo(DebugSite site, object?[]? values,
-                                      IEnumerable<(string, DebugSite?)> frames)
+                                      IEnumerable<(string Method, DebugSite? Site)> frames)
     {
         var vars = new List<DebugVariable>();
         // The budget is spent depth first, so an early large variable can leave later ones without
@@ -84,7 +84,7 @@ internal static class DebugFormatter
         {
             Start = site.Start, Length = site.Length, Line = site.Line,
             Variables = vars.ToArray(),
-            Frames = frames.Select(f => new DebugFrame { Name = f.Item1, Start = f.Item2?.Start ?? -1, Length = f.Item2?.Length ?? 0, Line = f.Item2?.Line ?? 0 }).ToArray(),
+            Frames = frames.Select(f => new DebugFrame { Name = f.Method, Start = f.Site?.Start ?? -1, Length = f.Site?.Length ?? 0, Line = f.Site?.Line ?? 0 }).ToArray(),
         };
     }
 
@@ -184,15 +184,15 @@ internal static class DebugFormatter
                     return list;
                 case Array arr:
                     // multidimensional: indices from the flat position
-                    int[] ix = new int[arr.Rank];
+                    int[] indices = new int[arr.Rank];
                     // The flat position is decoded row-major, with the last index fastest: in a
                     // 2×3 array, i = 4 gives [1, 1]. Only the first 100 elements in that order are
                     // listed.
                     for (int i = 0; i < arr.Length && i < MaxChildren; i++)
                     {
-                        int r = i;
-                        for (int d2 = arr.Rank - 1; d2 >= 0; d2--) { ix[d2] = r % arr.GetLength(d2); r /= arr.GetLength(d2); }
-                        list.Add(("[" + string.Join(", ", ix) + "]", TypeName(type.GetElementType()), arr.GetValue(ix)));
+                        int rest = i;
+                        for (int dim = arr.Rank - 1; dim >= 0; dim--) { indices[dim] = rest % arr.GetLength(dim); rest /= arr.GetLength(dim); }
+                        list.Add(("[" + string.Join(", ", indices) + "]", TypeName(type.GetElementType()), arr.GetValue(indices)));
                     }
                     return list;
                 case IDictionary dict when !IsScriptType(type):
@@ -221,12 +221,12 @@ internal static class DebugFormatter
             }
             // Objects outside script assemblies that aren't collections get no children.
             if (!IsScriptType(type)) return null;
-            var seen = new List<Type>();
+            var hierarchy = new List<Type>();
             // Collects the script classes of the hierarchy, base first, so inherited fields come
             // before derived ones. DeclaredOnly lists each field once. The walk stops at the first
             // non-script base, whose fields are not shown.
-            for (Type? t = type; t is not null && IsScriptType(t); t = t.BaseType) seen.Insert(0, t);
-            foreach (var t in seen)
+            for (Type? t = type; t is not null && IsScriptType(t); t = t.BaseType) hierarchy.Insert(0, t);
+            foreach (var t in hierarchy)
             foreach (var f in t.GetFields(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             {
                 string name = f.Name;

@@ -36,7 +36,7 @@ internal sealed class DebugInstrumenter : CSharpSyntaxRewriter
     /// <summary>
     /// The global:: qualifier stops user types named BelleVia from capturing the inserted calls.
     /// </summary>
-    private const string D = "global::BelleVia.Sketch.ScriptDebug";
+    private const string ScriptDebugType = "global::BelleVia.Sketch.ScriptDebug";
     private const string SiteAnnotation = "coder-debug-site";
     private const string MethodAnnotation = "coder-debug-method";
     private const int MaxVariables = 60;
@@ -344,7 +344,7 @@ internal sealed class DebugInstrumenter : CSharpSyntaxRewriter
         var (number, vars) = NewSite(span, position, flow);
         // The tree's own parse options keep the inserted text on the same language version.
         var check = SyntaxFactory
-            .ParseExpression($"(!{D}.Hit({number}) || {D}.Break({number}, {vars}))", 0, _options, true)
+            .ParseExpression($"(!{ScriptDebugType}.Hit({number}) || {ScriptDebugType}.Break({number}, {vars}))", 0, _options, true)
             .WithAdditionalAnnotations(new SyntaxAnnotation(SiteAnnotation, (number - _firstSite).ToString()));
         // Without a condition, the check alone decides. When the site is hit, the loop continues
         // only if Break returns true.
@@ -360,7 +360,7 @@ internal sealed class DebugInstrumenter : CSharpSyntaxRewriter
     {
         var (number, vars) = NewSite(span, original.SpanStart, flow);
         return SyntaxFactory
-            .ParseStatement($"if ({D}.Hit({number})) {D}.Pause({number}, {vars});", 0, _options, true)
+            .ParseStatement($"if ({ScriptDebugType}.Hit({number})) {ScriptDebugType}.Pause({number}, {vars});", 0, _options, true)
             .WithAdditionalAnnotations(new SyntaxAnnotation(SiteAnnotation, (number - _firstSite).ToString()));
     }
 
@@ -465,7 +465,7 @@ internal sealed class DebugInstrumenter : CSharpSyntaxRewriter
                 _ => SyntaxFactory.ReturnStatement(visitedExpression)
             };
             StatementSyntax hit = SyntaxFactory
-                .ParseStatement($"if ({D}.Hit({entry.Number})) {D}.Pause({entry.Number}, {entry.Vars});", 0, _options, true)
+                .ParseStatement($"if ({ScriptDebugType}.Hit({entry.Number})) {ScriptDebugType}.Pause({entry.Number}, {entry.Vars});", 0, _options, true)
                 .WithAdditionalAnnotations(new SyntaxAnnotation(SiteAnnotation, (entry.Number - _firstSite).ToString()));
             body = SyntaxFactory.Block(hit, statement);
         }
@@ -475,7 +475,7 @@ internal sealed class DebugInstrumenter : CSharpSyntaxRewriter
         // once and the body is swapped in as nodes, so user code is not re-parsed. Doubled braces
         // escape the interpolation.
         var wrapper = (BlockSyntax)SyntaxFactory.ParseStatement(
-            $"{{ {D}.Enter({_firstMethod + method}); try {{ }} finally {{ {D}.Leave(); }} }}", 0, _options, true);
+            $"{{ {ScriptDebugType}.Enter({_firstMethod + method}); try {{ }} finally {{ {ScriptDebugType}.Leave(); }} }}", 0, _options, true);
         var trySt = (TryStatementSyntax)wrapper.Statements[1];
         return wrapper.ReplaceNode(trySt, trySt.WithBlock(body));
     }
@@ -579,8 +579,8 @@ internal sealed class DebugInstrumenter : CSharpSyntaxRewriter
             if (m.IsStatic)
                 break;
         }
-        var first = chain.FirstOrDefault();
-        var last = chain.LastOrDefault();
+        var innermost = chain.FirstOrDefault();
+        var outermost = chain.LastOrDefault();
         var symbols = new List<ISymbol>();
         if (flow is not null)
         {
@@ -608,7 +608,7 @@ internal sealed class DebugInstrumenter : CSharpSyntaxRewriter
             if (symbol is not (ILocalSymbol or IParameterSymbol { IsThis: false, IsDiscard: false }))
                 continue;
             var type = symbol is ILocalSymbol l ? l.Type : ((IParameterSymbol)symbol).Type;
-            var isRef = symbol is ILocalSymbol ll ? ll.IsRef : ((IParameterSymbol)symbol).RefKind != RefKind.None;
+            var isRef = symbol is ILocalSymbol local ? local.IsRef : ((IParameterSymbol)symbol).RefKind != RefKind.None;
             // Names starting with '<' belong to compiler-generated symbols.
             if (symbol.Name.Length == 0 || symbol.Name.StartsWith('<') || !Displayable(type))
                 continue;
@@ -616,7 +616,7 @@ internal sealed class DebugInstrumenter : CSharpSyntaxRewriter
             if (chain.Count > 0 && !chain.Contains(symbol.ContainingSymbol as IMethodSymbol, SymbolEqualityComparer.Default))
                 continue;
             // ref/out locals of an OUTER method are not captured.
-            if (isRef && !SymbolEqualityComparer.Default.Equals(symbol.ContainingSymbol, first))
+            if (isRef && !SymbolEqualityComparer.Default.Equals(symbol.ContainingSymbol, innermost))
                 continue;
             // Another variable with the same name may shadow this one here. "@name" would then
             // bind to the wrong variable, so the exact symbol must resolve at the position.
@@ -628,8 +628,8 @@ internal sealed class DebugInstrumenter : CSharpSyntaxRewriter
         // appended after the sort, so they always follow them.
         found.Sort((a, b) => a.Order.CompareTo(b.Order));
         // "this" when the outermost method is an instance member.
-        if (last is not null && !last.IsStatic && last.MethodKind is not (MethodKind.AnonymousFunction
-            or MethodKind.LocalFunction) && last.ContainingType is { IsScriptClass: false } thisType)
+        if (outermost is not null && !outermost.IsStatic && outermost.MethodKind is not (MethodKind.AnonymousFunction
+            or MethodKind.LocalFunction) && outermost.ContainingType is { IsScriptClass: false } thisType)
             if (!thisType.IsValueType || chain.Count <= 1)
                 found.Add(new Variable("this", thisType.ToDisplayString(TypeFormat), "this", int.MaxValue - 1));
         // Script-class fields; at top level only those declared before the
@@ -638,16 +638,16 @@ internal sealed class DebugInstrumenter : CSharpSyntaxRewriter
         {
             // At top level, only fields declared before the position are included. Fields inside
             // instance members of the script class are listed regardless of position.
-            var notInLaterMethods = IsTopLevel(position);
-            var scriptContext = notInLaterMethods || (last is not null && !last.IsStatic &&
-                SymbolEqualityComparer.Default.Equals(last.ContainingType, _scriptClass));
+            var atTopLevel = IsTopLevel(position);
+            var scriptContext = atTopLevel || (outermost is not null && !outermost.IsStatic &&
+                SymbolEqualityComparer.Default.Equals(outermost.ContainingType, _scriptClass));
             if (scriptContext)
                 foreach (var f in _scriptClass.GetMembers().OfType<IFieldSymbol>())
                 {
                     if ((f.IsImplicitlyDeclared || f.Name.StartsWith('<')) || !Displayable(f.Type))
                         continue;
                     var order = OrderOf(f);
-                    if (notInLaterMethods && order >= position)
+                    if (atTopLevel && order >= position)
                         continue;
                     if (!Resolves(position, f))
                         continue;

@@ -33,7 +33,7 @@ public sealed class AiEditor
 {
     private readonly TextEditor _editor;
     private readonly DebugMarkers _markers;
-    private TextAnchor? _marker;
+    private TextAnchor? _answerAnchor;
     private PreviewAdorner? _preview;
     private DispatcherTimer? _previewTimer;
     private const int PreviewMaxLines = 14;
@@ -148,9 +148,9 @@ public sealed class AiEditor
         // The anchor sits at the start of the last comment line. AfterInsertion keeps it on that
         // line when text is inserted right at that offset. SurviveDeletion false marks it deleted
         // once its offset is removed, and InsertAnswer then refuses to insert.
-        _marker = Doc.CreateAnchor(Doc.GetLineByNumber(last).Offset);
-        _marker.MovementType = AnchorMovementType.AfterInsertion;
-        _marker.SurviveDeletion = false;
+        _answerAnchor = Doc.CreateAnchor(Doc.GetLineByNumber(last).Offset);
+        _answerAnchor.MovementType = AnchorMovementType.AfterInsertion;
+        _answerAnchor.SurviveDeletion = false;
         return new() { Prompt = question, Code = code, Indent = indent, CodeWithoutPrompt = withoutPrompt };
     }
 
@@ -170,7 +170,7 @@ public sealed class AiEditor
         return lines.Where(l => DotnetCommand.IsMatch(l)).ToArray();
     }
 
-    /// <summary>ASK MORE: writes a user question right above the given line (indented, with //).</summary>
+    /// <summary>Writes a follow-up question right above the given line (indented, with //).</summary>
     public void InsertQuestion(int line, string text)
     {
         var l = line >= 1 && line <= Doc.LineCount ? line : 1;
@@ -193,11 +193,11 @@ public sealed class AiEditor
     public bool InsertAnswer(string text)
     {
         ClearPreview();
-        var marker = _marker;
-        _marker = null;
-        if (marker == null || marker.IsDeleted) return false;
+        var anchor = _answerAnchor;
+        _answerAnchor = null;
+        if (anchor == null || anchor.IsDeleted) return false;
 
-        var target = Doc.GetLineByNumber(marker.Line);
+        var target = Doc.GetLineByNumber(anchor.Line);
         var inserted = NewLine + text.Replace("\r\n", "\n").Replace("\n", NewLine);
         Doc.Insert(target.EndOffset, inserted);
 
@@ -218,7 +218,7 @@ public sealed class AiEditor
     public void ClearMarker()
     {
         ClearPreview();
-        _marker = null;
+        _answerAnchor = null;
     }
 
     // ---------------- live preview of the answer's tail while streaming ----------------
@@ -248,7 +248,7 @@ public sealed class AiEditor
     private void RenderPreview()
     {
         // With no live target, nothing is previewed.
-        if (_marker == null || _marker.IsDeleted) return;
+        if (_answerAnchor == null || _answerAnchor.IsDeleted) return;
         var view = _editor.TextArea.TextView;
         if (_preview == null)
         {
@@ -258,7 +258,7 @@ public sealed class AiEditor
             layer.Add(_preview);
         }
         var lines = _previewText.Replace("\r", "").Split('\n');
-        _preview.Update(_marker.Line,
+        _preview.Update(_answerAnchor.Line,
             _previewLabel + " schreibt … (Esc = Abbrechen)",
             string.Join("\n", lines.Skip(Math.Max(0, lines.Length - PreviewMaxLines))),
             _editor.FontSize, _editor.FontFamily);

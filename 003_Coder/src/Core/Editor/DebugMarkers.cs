@@ -56,9 +56,8 @@ public sealed class DebugMarkers : IBackgroundRenderer
   public void ToggleBreakpoint(int line)
   {
     if (line < 1 || line > Document.LineCount) return;
-    int[] base_ = BreakpointLines;
     // Removes every anchor on the line, including duplicates left by merged lines.
-    if (base_.Contains(line)) _breakpoints.RemoveAll(a => a.Line == line); 
+    if (BreakpointLines.Contains(line)) _breakpoints.RemoveAll(a => a.Line == line); 
     else
     {
       TextAnchor anchor = Document.CreateAnchor(Document.GetLineByNumber(line).Offset);

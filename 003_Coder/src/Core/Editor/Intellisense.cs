@@ -146,7 +146,7 @@ namespace Coder.Core.Editor
                     // An entry with no signatures counts as parameterless here, because All on an
                     // empty set is true.
                     bool noParams = _entry.Signatures.All(s => _owner.SigParams(s).Count == 0);
-                    inserted = noParams ? Text + "()" : Text + "()";
+                    inserted = Text + "()";
                     if (!noParams)
                     {
                         // This puts the caret between the parentheses. "circle" becomes "circle()"
@@ -401,7 +401,7 @@ namespace Coder.Core.Editor
                     bool verbatim = c == '"' && i > 0 &&
                         (text[i - 1] == '@' || (text[i - 1] == '$' && i > 1 && text[i - 2] == '@'));
                     int j = i + 1;
-                    bool closed = true;
+                    bool unterminated = true;
                     while (j < n)
                     {
                         char q = text[j];
@@ -411,18 +411,18 @@ namespace Coder.Core.Editor
                         if (q == c)
                         {
                             if (verbatim && j + 1 < n && text[j + 1] == c) { j += 2; continue; }
-                            closed = false;
+                            unterminated = false;
                             j++;
                             break;
                         }
                         // A regular string or char literal left open at a line end is treated as
                         // finished, so one stray quote does not disable everything after it.
-                        if (q == '\n' && !verbatim) { closed = false; break; }
+                        if (q == '\n' && !verbatim) { unterminated = false; break; }
                         j++;
                     }
-                    // closed stays true only when the literal runs to the end of the text
+                    // unterminated stays true only when the literal runs to the end of the text
                     // unterminated, i.e. the caret is inside it.
-                    if (closed) return (false, stack);
+                    if (unterminated) return (false, stack);
                     i = j;
                 }
                 else if (c == '(')
@@ -664,7 +664,7 @@ namespace Coder.Core.Editor
                 : e.Category;
             var link = new Hyperlink(new Run("Reference: " + category))
             {
-                NavigateUri = new Uri("https://docs.example/coder/reference/#" + e.Category),
+                NavigateUri = new Uri(Reference.Url + "#" + e.Category),
             };
             link.RequestNavigate += (_, a) => OpenUrl(a.Uri.AbsoluteUri);
             panel.Children.Add(new TextBlock(link));

@@ -59,7 +59,7 @@ internal static class ExecutableIcon
     {
         // The ICO header is reserved, type and count as three little-endian uint16 values, so the
         // type is read at offset 2 and the count at offset 4.
-        if (ico.Length < DirSize || BitConverter.ToUInt16(ico, 2) != IconGroupId) return false; // 1 = icon (2 = cursor)
+        if (ico.Length < DirSize || BitConverter.ToUInt16(ico, 2) != 1) return false; // 1 = icon (2 = cursor)
         int count = BitConverter.ToUInt16(ico, 4);
         // The directory must fit before any image is read; for example, 3 images need at least 6 +
         // 3 × 16 = 54 bytes.

@@ -632,12 +632,11 @@ public static class Packages
             if (groups.Count > 0)
             {
                 // A group without targetFramework ranks like lib/ itself (2).
-                var best = groups.Select(g => (Group: g, Rank: Rank((string?) g.Attribute("targetFramework") ?? "")))
-                                 .Where(x => x.Rank >= 0)
-                                 .OrderByDescending(x => x.Rank)
-                                 .Select(x => (XElement?) x.Group)
-                                 .FirstOrDefault();
-                chosen = best;
+                chosen = groups.Select(g => (Group: g, Rank: Rank((string?) g.Attribute("targetFramework") ?? "")))
+                               .Where(x => x.Rank >= 0)
+                               .OrderByDescending(x => x.Rank)
+                               .Select(x => x.Group)
+                               .FirstOrDefault();
             }
             // With groups but none supported, the package gets no dependencies.
             var scope = chosen != null ? chosen.Elements() : groups.Count > 0 ? Enumerable.Empty<XElement>() : deps.Elements();
@@ -703,7 +702,7 @@ public static class Packages
     {
         try
         {
-            using var stream = new MemoryStream(image.ToArray());
+            using var stream = new MemoryStream(image);
             using var pe = new PEReader(stream);
             // Native DLLs have no metadata. A module without an assembly definition also gives
             // null.
