@@ -64,7 +64,7 @@ namespace Coder.Views
         /// An unknown tag selects the first item, so the box needs at least one item.
         /// </summary>
         private static void SelectByTag(ComboBox box, string tag) => box.SelectedItem =
-            box.Items.OfType<ComboBoxItem>().FirstOrDefault(i => (string)i.Tag == tag) ?? (object)box.Items[0];
+            box.Items.OfType<ComboBoxItem>().FirstOrDefault(i => (string)i.Tag == tag) ?? box.Items[0];
 
         /// <summary>
         /// Reads from whichever box is visible but writes both, so toggling never shows a stale

@@ -146,9 +146,9 @@ namespace Coder.Views
             StepButton.IsEnabled = paused || !_running;
             ContinueButton.IsEnabled = paused;
             RunStatus.Text = paused ? "Angehalten" : _running ? "Läuft …" : "Bereit";
-            var ai = AiSettings.EffectiveMode != "off";
-            AskButton.Visibility = ai ? Visibility.Visible : Visibility.Collapsed;
-            if (!ai) FollowUpPanel.Visibility = Visibility.Collapsed;
+            var aiEnabled = AiSettings.EffectiveMode != "off";
+            AskButton.Visibility = aiEnabled ? Visibility.Visible : Visibility.Collapsed;
+            if (!aiEnabled) FollowUpPanel.Visibility = Visibility.Collapsed;
             PolicyStatus.Text = PolicyText(AiSettings.Policy);
         }
 

@@ -188,11 +188,11 @@ public static class AiSettings
         if (_sessionKeys.TryGetValue(provider, out string? live) && !string.IsNullOrEmpty(live)) return live;
         // Stored values are Base64 of a DPAPI blob; a bad blob or a blob from another user gives
         // "".
-        if (LoadStoredKeys().TryGetValue(provider, out string? b) && !string.IsNullOrEmpty(b))
+        if (LoadStoredKeys().TryGetValue(provider, out string? blob) && !string.IsNullOrEmpty(blob))
         {
             try
             {
-                byte[] plain = ProtectedData.Unprotect(Convert.FromBase64String(b), null, DataProtectionScope.CurrentUser);
+                byte[] plain = ProtectedData.Unprotect(Convert.FromBase64String(blob), null, DataProtectionScope.CurrentUser);
                 return Encoding.UTF8.GetString(plain);
             }
             catch { /* paßt nicht (andere Benutzerin) */ }

@@ -23,7 +23,7 @@ namespace Coder.Core.Console
 
         private void OnOK(object sender, RoutedEventArgs e) => Close();
 
-        private void OnPreviewKeyDown(object sender, KeyEventArgs e)
+        private void OnPreviewKeyUp(object sender, KeyEventArgs e)
         {
             var textBox = sender as TextBox;
             // Wired to PreviewKeyUp, so the key that brings the text to exactly _maxLen is already
