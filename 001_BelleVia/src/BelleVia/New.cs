@@ -181,7 +181,7 @@ namespace BelleVia
 
         private static byte[] GetImageAsByteArrayByHttp(string url)
         {
-            using (System.IO.Stream fileStream = ((System.Net.HttpWebRequest)System.Net.HttpWebRequest.Create(url)).GetResponse().GetResponseStream())
+            using (System.IO.Stream fileStream = System.Net.HttpWebRequest.Create(url).GetResponse().GetResponseStream())
             {
                 using (System.IO.BinaryReader binaryReader = new System.IO.BinaryReader(fileStream))
                 {
