@@ -1,5 +1,5 @@
 // A plain stand-in for the AvalonEdit editor control (NuGet does not serve it here), written from
-// the members that 003_Coder calls and nothing more. TextDocument (namespace Document) does the real
+// the members that Coder calls and nothing more. TextDocument (namespace Document) does the real
 // text work; TextEditor shows and edits it through a WPF TextBox, draws background renderers under
 // the text and hosts left margins; completion and overload hints are simple popups. No syntax
 // highlighting, folding or search.
